@@ -72,8 +72,7 @@ namespace PcapJoiner
 
         void bw_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            // Progress can go above 100, and setting Value outside the bar's range throws; that is
-            // swallowed here.
+            // Setting Value outside the bar's range throws; that is swallowed here.
             try
             {
             	_progressBar.Value = e.ProgressPercentage;
@@ -174,11 +173,9 @@ namespace PcapJoiner
                 {
                     capJoiner.AddBytes(br.ReadBytes(BUFFER_SIZE));
 
-                    // Adds this file's read position as a share of its length, scaled by proc.
-                    // Positions accumulate, so for two files of 20000 bytes each read in 10000
-                    // byte blocks the bar gains 25+50 per file and can pass 100 before the last
-                    // block.
-                    Progress += (int) (((double)(br.BaseStream.Position)/size)*100*proc);
+                    // The files already read plus this file's read position, scaled by proc:
+                    // 100 at the end of the last file.
+                    Progress = (int) ((i + (double)(br.BaseStream.Position)/size)*100*proc);
                     bw.ReportProgress(Progress);
                 }
 

@@ -72,6 +72,7 @@ namespace PcapJoiner.Tests
             string a = Capture(1000, Range(1, 25)), b = Capture(1000, Range(100, 33));
             _mediator.AppendCaptures(new List<string> { a, b }, _saved);
             Assert.Equal(Range(1, 25).Concat(Range(100, 33)), Times(_saved, a));
+            Assert.Equal(100, _mediator.Progress);
         }
 
         [Fact]
