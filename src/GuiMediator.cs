@@ -276,6 +276,7 @@ namespace PcapJoiner
             {
                 // Each file is parsed to compare its Type with that of the first file; the loop
                 // stops at the first mismatch. An empty list counts as valid.
+                parser.Dispose();
                 parser = new LibCapParser(_fileList[i]);
             
                 if(i == 0)
@@ -391,6 +392,7 @@ namespace PcapJoiner
 
             for (int x = 0; x < limit; x++)
             {
+                parser.Dispose();
                 parser = new LibCapParser(fileList[x]);
 
                 // Only one header is written, before the first file's packets, so the packets of
@@ -409,6 +411,7 @@ namespace PcapJoiner
                 i = 0;                
             }
             
+            parser.Dispose();
             capJoiner.Dispose();
         }
 
